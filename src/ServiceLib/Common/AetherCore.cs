@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 using ServiceLib.Resx;
 using ServiceLib.ViewModels;
 
@@ -72,7 +73,7 @@ public class AetherCore(AetherLogViewModel log)
 
     /// <summary>
     /// Builds a command: the verb, then <c>--name value</c> for each option; an empty value gives
-    /// no option, a value of <c>true</c> a bare flag, and a value with spaces is quoted.
+    /// no option, a value of <c>True</c> a bare flag, and a value with spaces or quotes is quoted.
     /// </summary>
     public static string BuildCommand(string verb, IEnumerable<(string Name, string? Value)> options)
     {
@@ -86,11 +87,18 @@ public class AetherCore(AetherLogViewModel log)
             sb.Append(" --").Append(name);
             if (value != bool.TrueString)
             {
-                sb.Append(' ').Append(value.Any(char.IsWhiteSpace) ? $"\"{value.Replace("\"", "\\\"")}\"" : value);
+                sb.Append(' ').Append(value.Any(c => char.IsWhiteSpace(c) || c == '"') ? Quote(value) : value);
             }
         }
         return sb.ToString();
     }
+
+    /// <summary>
+    /// Quotes a value the way the core's argument string is split: a quote is escaped with a backslash,
+    /// and the backslashes before a quote or the closing quote are doubled.
+    /// </summary>
+    private static string Quote(string value) =>
+        "\"" + Regex.Replace(Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"";
 
     /// <summary>
     /// Runs the core with <paramref name="arguments"/> as its argument string; stdout lines go to
@@ -127,7 +135,7 @@ public class AetherCore(AetherLogViewModel log)
             {
                 log.Add(new AetherLogEntry(string.Format(ResUI.MsgAetherCoreExited, exitCode), false, true, false));
             }
-            return new AetherCoreResult(exitCode, results, _stopped);
+            return new AetherCoreResult(_stopped ? -1 : exitCode, results, _stopped);
         }
         finally
         {
