@@ -317,7 +317,7 @@ public class AetherKeysViewModel : ReactiveObject
         {
             var result = await _core.RunAsync(CommandText);
             Blocked = result.Blocked;
-            if (result.ExitCode != 0 || result.Stopped)
+            if (result.ExitCode != 0)
             {
                 return;
             }
