@@ -68,7 +68,7 @@ public class AddServerAetherViewModel : ReactiveObject
 
     /// <summary>The options of the run command that concern finding an endpoint, passed to a scan.</summary>
     private static readonly HashSet<string> ScanOptions =
-        ["protocol", "transport", "sni", "fragment", "fragment-delay", "ech", "ech-dns", "ech-domain", "fingerprint", "scan", "obfuscation", "ip"];
+        ["protocol", "transport", "sni", "fragment", "fragment-delay", "ech", "ech-dns", "ech-domain", "fingerprint", "scan", "obfuscation", "endpoint", "ip"];
 
     private readonly AetherItem _item;
     private readonly AetherCore _core;
@@ -485,7 +485,7 @@ public class AddServerAetherViewModel : ReactiveObject
 
     private async Task SaveAsync()
     {
-        if (_remarks.Trim().Length == 0)
+        if (string.IsNullOrWhiteSpace(_remarks))
         {
             NoticeManager.Instance.Enqueue(ResUI.FillRemarks);
             return;
