@@ -201,9 +201,9 @@ public partial class AddServerAetherWindow : WindowBase<AddServerAetherViewModel
                 // button was added. Without it, index 1 is Cancel. Every other index also maps to
                 // cancel, so an unexpected result never saves or scans.
                 interaction.SetOutput(
-                    index == 0 ? EAetherKeysChoice.proceed :
-                    q.CanGetKeys && index == 1 ? EAetherKeysChoice.renew :
-                    EAetherKeysChoice.cancel);
+                    index == 0 ? EAetherKeysChoice.Proceed :
+                    q.CanGetKeys && index == 1 ? EAetherKeysChoice.RenewKeys :
+                    EAetherKeysChoice.Cancel);
             }).DisposeWith(disposables);
             // Output is set only after the keys dialog closes, so the view model's awaiting flow
             // resumes once the user has finished with the keys.
