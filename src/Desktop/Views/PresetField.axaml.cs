@@ -1,7 +1,6 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Layout;
 using Avalonia.Media;
 using ReactiveUI.Avalonia;
 using ReactiveUI.Primitives.Disposables;
@@ -16,7 +15,6 @@ namespace v2rayN.Desktop.Views;
 /// </summary>
 public partial class PresetField : ReactiveUserControl<PresetFieldViewModel>
 {
-    private bool _showsText = true;
     private bool _isMultiline;
 
     public PresetField()
@@ -74,24 +72,6 @@ public partial class PresetField : ReactiveUserControl<PresetFieldViewModel>
             txtValue.Classes.Set("TextArea", value);
             ScrollViewer.SetVerticalScrollBarVisibility(txtValue, value ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled);
             ScrollViewer.SetHorizontalScrollBarVisibility(txtValue, value ? ScrollBarVisibility.Auto : ScrollBarVisibility.Hidden);
-        }
-    }
-
-    /// <summary>
-    /// Whether the editable text entry is shown. Default true.
-    /// </summary>
-    public bool ShowsText
-    {
-        get => _showsText;
-        set
-        {
-            _showsText = value;
-            txtValue.IsVisible = value;
-            // Without the text, the held-item marker moves up into the first row.
-            Grid.SetRow(txtHeld, value ? 1 : 0);
-            Grid.SetColumn(txtHeld, value ? 0 : 2);
-            Grid.SetColumnSpan(txtHeld, value ? 3 : 1);
-            txtHeld.VerticalAlignment = value ? VerticalAlignment.Top : VerticalAlignment.Center;
         }
     }
 
