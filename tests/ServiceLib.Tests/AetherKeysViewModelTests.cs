@@ -67,6 +67,9 @@ public class AetherKeysViewModelTests
         Assert.Equal("keys --kind masque --api-address 1.2.3.4 --api-sni a.example --fragment 8-16 --fragment-delay 2-10"
             + " --fingerprint safari --exit socks://127.0.0.1:10808", vm.CommandText);
 
+        vm.FragmentSize = "";
+        Assert.Contains("--api-sni a.example --fragment --fragment-delay 2-10 --fingerprint", vm.CommandText);
+
         vm.Fragment = false;
         vm.Ech = true;
         vm.EchDomain = "cloudflare-ech.com";

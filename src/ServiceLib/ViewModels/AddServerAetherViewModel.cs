@@ -398,7 +398,7 @@ public class AddServerAetherViewModel : ReactiveObject
             ("protocol", If(WarpUsed, Protocol)),
             ("transport", If(ShowTransport, Token(Transports, _transportIndex))),
             ("sni", If(ShowTransport, _masqueSni)),
-            ("fragment", If(ShowFragmentSizes, _fragmentSize)),
+            ("fragment", If(ShowFragmentSizes, string.IsNullOrWhiteSpace(_fragmentSize) ? bool.TrueString : _fragmentSize)),
             ("fragment-delay", If(ShowFragmentSizes, _fragmentDelay)),
             ("ech", If(ShowEchFields, bool.TrueString)),
             ("ech-dns", If(ShowEchFields, _echDns)),

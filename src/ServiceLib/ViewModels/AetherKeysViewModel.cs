@@ -299,7 +299,7 @@ public class AetherKeysViewModel : ReactiveObject
         ("api-address", ApiAddress),
         ("api-sni", ApiSni),
         ("api-host", ApiHost),
-        ("fragment", Fragment ? FragmentSize : null),
+        ("fragment", Fragment ? (string.IsNullOrWhiteSpace(FragmentSize) ? bool.TrueString : FragmentSize) : null),
         ("fragment-delay", Fragment ? FragmentDelay : null),
         ("ech", Ech ? bool.TrueString : null),
         ("ech-dns", Ech ? EchDns : null),
