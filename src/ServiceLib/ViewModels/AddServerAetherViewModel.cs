@@ -275,7 +275,7 @@ public class AddServerAetherViewModel : ReactiveObject
     public bool CommandIsCustom => _commandText != _builtCommand;
 
     /// <summary>The count and names of the chosen CDN-IP sets.</summary>
-    public string PsiphonCdnSetsSummary => PsiphonCdnSetOptions.Where(s => s.IsSelected).Select(s => s.Name).ToList() is { Count: > 0 } names
+    public string PsiphonCdnSetsSummary => SelectedCdnSets.ToList() is { Count: > 0 } names
         ? string.Format(ResUI.TbAetherCdnSetsSummary, names.Count, string.Join(", ", names))
         : ResUI.TbAetherCdnSetsNone;
 
@@ -343,6 +343,7 @@ public class AddServerAetherViewModel : ReactiveObject
     public void OnClosed() => _core.Stop();
 
     private string Protocol => Token(Protocols, _protocolIndex);
+    private IEnumerable<string> SelectedCdnSets => PsiphonCdnSetOptions.Where(s => s.IsSelected).Select(s => s.Name);
     private string TorBridges => Token(TorBridgeChoices, _torBridgesIndex);
     private List<string> Regions => [string.Empty, .. _psiphonBundledList ? BundledRegions : AllRegions];
     private string PsiphonRegion => _psiphonRegionIndex >= 0 && _psiphonRegionIndex < Regions.Count ? Regions[_psiphonRegionIndex] : string.Empty;
@@ -413,7 +414,7 @@ public class AddServerAetherViewModel : ReactiveObject
             ("psiphon-mode", If(PsiphonOn, Token(PsiphonModes, _psiphonModeIndex))),
             ("cdn-ips", If(PsiphonCdnShown, _psiphonCdnIps)),
             ("cdn-sni", If(PsiphonCdnSniShown, _psiphonCdnSni)),
-            ("cdn-sets", If(PsiphonCdnShown, string.Join(",", PsiphonCdnSetOptions.Where(s => s.IsSelected).Select(s => s.Name)))),
+            ("cdn-sets", If(PsiphonCdnShown, string.Join(",", SelectedCdnSets))),
             ("region", If(PsiphonOn, PsiphonRegion)),
             ("bundled-list", If(PsiphonOn && _psiphonBundledList, bool.TrueString)),
             ("tor", Token(Layers, _torIndex)),
@@ -521,7 +522,7 @@ public class AddServerAetherViewModel : ReactiveObject
         _item.PsiphonMode = Token(PsiphonModes, _psiphonModeIndex);
         _item.PsiphonCdnIps = _psiphonCdnIps;
         _item.PsiphonCdnSni = _psiphonCdnSni;
-        _item.PsiphonCdnSets = PsiphonCdnSetOptions.Where(s => s.IsSelected).Select(s => s.Name).ToList();
+        _item.PsiphonCdnSets = SelectedCdnSets.ToList();
         _item.PsiphonRegion = PsiphonRegion;
         _item.PsiphonBundledList = _psiphonBundledList;
         _item.Tor = Token(Layers, _torIndex);
