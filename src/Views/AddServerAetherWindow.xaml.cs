@@ -5,7 +5,6 @@ using ServiceLib.Manager;
 using ServiceLib.Resx;
 using ServiceLib.ViewModels;
 using System.Windows;
-using System.Windows.Markup;
 using v2rayN.Base;
 using v2rayN.Common;
 
@@ -16,11 +15,6 @@ public partial class AddServerAetherWindow : WindowBase<AddServerAetherViewModel
     public AddServerAetherWindow()
     {
         InitializeComponent();
-
-        // Each CDN-IP set shows as a check box.
-        lstPsiphonCdnSets.ItemTemplate = (DataTemplate)XamlReader.Parse(
-            "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>"
-            + "<CheckBox Margin='4' Content='{Binding Name}' IsChecked='{Binding IsSelected}' /></DataTemplate>");
 
         Loaded += Window_Loaded;
         // The null check covers a window that closes before a view model was ever assigned.

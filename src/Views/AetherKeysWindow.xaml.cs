@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Markup;
 using ReactiveUI;
 using ReactiveUI.Primitives;
 using ServiceLib.Manager;
@@ -22,17 +20,6 @@ public partial class AetherKeysWindow : WindowBase<AetherKeysViewModel>
     public AetherKeysWindow()
     {
         InitializeComponent();
-
-        // The kinds show as radio buttons; the API pickers show each option's Display and put its Value
-        // into their text.
-        lstKinds.ItemTemplate = (DataTemplate)XamlReader.Parse(
-            "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>"
-            + "<RadioButton Margin='4' Content='{Binding Label}' GroupName='AetherKeysKind' IsChecked='{Binding IsSelected}' /></DataTemplate>");
-        foreach (var cmb in new[] { cmbApiAddress, cmbApiSni, cmbApiHost })
-        {
-            cmb.DisplayMemberPath = "Display";
-            TextSearch.SetTextPath(cmb, "Value");
-        }
 
         // Closed is hooked outside WhenActivated so the view model hears of the close even after
         // the activation bindings are disposed; the null check covers a window closed before a
