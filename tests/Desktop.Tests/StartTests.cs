@@ -30,4 +30,21 @@ public class StartTests
         var keys = Assert.IsType<AetherKeysWindow>(Assert.Single(editor.OwnedWindows));
         Assert.IsType<AetherKeysViewModel>(keys.ViewModel);
     }
+
+    [AvaloniaFact]
+    public void PsiphonCdnMode_ShowsCdnSetRow_DirectModeHidesIt()
+    {
+        var editor = new AddServerAetherWindow { ViewModel = new AddServerAetherViewModel(null) };
+        editor.Show();
+        var sets = editor.FindControl<Grid>("rowPsiphonCdnSets")!;
+
+        editor.ViewModel!.PsiphonIndex = 1;
+        editor.ViewModel.PsiphonModeIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(sets.IsVisible);
+
+        editor.ViewModel.PsiphonModeIndex = 0;
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(sets.IsVisible);
+    }
 }
