@@ -28,12 +28,12 @@ public partial class AetherKeysWindow : WindowBase<AetherKeysViewModel>
 
         this.WhenActivated(disposables =>
         {
-            ///field rows
+            // field rows
             this.OneWayBind(ViewModel, vm => vm.ExitNode, v => v.exitNodeField.ViewModel).DisposeWith(disposables);
             this.OneWayBind(ViewModel, vm => vm.FinalMask, v => v.presetFinalMask.ViewModel).DisposeWith(disposables);
             this.OneWayBind(ViewModel, vm => vm.Log, v => v.logPanel.ViewModel).DisposeWith(disposables);
 
-            ///the kind toggles
+            // the kind toggles
             this.OneWayBind(ViewModel, vm => vm.KindOptions, v => v.lstKinds.ItemsSource).DisposeWith(disposables);
 
             // Pickers get their lists once per non-null view model, not through bindings, so a
@@ -54,14 +54,14 @@ public partial class AetherKeysWindow : WindowBase<AetherKeysViewModel>
                 })
                 .DisposeWith(disposables);
 
-            ///the editable address and host fields
+            // the editable address and host fields
             this.Bind(ViewModel, vm => vm.ApiAddress, v => v.cmbApiAddress.Text).DisposeWith(disposables);
             // These are two-way on Text rather than SelectedItem, so a typed value that is not in
             // the list still reaches the view model.
             this.Bind(ViewModel, vm => vm.ApiSni, v => v.cmbApiSni.Text).DisposeWith(disposables);
             this.Bind(ViewModel, vm => vm.ApiHost, v => v.cmbApiHost.Text).DisposeWith(disposables);
 
-            ///held-name warnings
+            // held-name warnings
             this.OneWayBind(ViewModel, vm => vm.ApiAddressHeldName, v => v.txtApiAddressHeld.Text).DisposeWith(disposables);
             // An empty or null held name collapses the warning, so it takes no space until there
             // is a name to show.
@@ -71,7 +71,7 @@ public partial class AetherKeysWindow : WindowBase<AetherKeysViewModel>
             this.OneWayBind(ViewModel, vm => vm.ApiHostHeldName, v => v.txtApiHostHeld.Text).DisposeWith(disposables);
             this.OneWayBind(ViewModel, vm => vm.ApiHostHeldName, v => v.txtApiHostHeld.Visibility, name => Shown(!string.IsNullOrEmpty(name))).DisposeWith(disposables);
 
-            ///Fragment and ECH
+            // Fragment and ECH
             this.Bind(ViewModel, vm => vm.Fragment, v => v.togFragment.IsChecked).DisposeWith(disposables);
             // Size and delay rows follow the Fragment toggle; their values stay bound while
             // hidden.
@@ -92,7 +92,7 @@ public partial class AetherKeysWindow : WindowBase<AetherKeysViewModel>
             this.OneWayBind(ViewModel, vm => vm.ExitNode.IsFreedom, v => v.presetDialMode.IsEnabled)
                 .DisposeWith(disposables);
 
-            ///Get keys and its label
+            // Get keys and its label
             this.OneWayBind(ViewModel, vm => vm.NotRenewing, v => v.panelSettings.IsEnabled).DisposeWith(disposables);
             // The whole settings panel and the command box lock while a renewal runs, so inputs
             // cannot change mid-run.
@@ -101,7 +101,7 @@ public partial class AetherKeysWindow : WindowBase<AetherKeysViewModel>
             this.OneWayBind(ViewModel, vm => vm.IsRenewing, v => v.barRenewing.Visibility, Shown).DisposeWith(disposables);
             this.OneWayBind(ViewModel, vm => vm.IsRenewing, v => v.btnCancelRenew.Visibility, Shown).DisposeWith(disposables);
 
-            ///the core-not-found banner, blocked row and custom-command panel
+            // the core-not-found banner, blocked row and custom-command panel
             this.OneWayBind(ViewModel, vm => vm.Blocked, v => v.rowBlocked.Visibility, Shown).DisposeWith(disposables);
             // The core banner shows on a false value, the reverse of the other rows.
             this.OneWayBind(ViewModel, vm => vm.CoreAvailable, v => v.rowCoreUnavailable.Visibility, available => Shown(!available)).DisposeWith(disposables);
@@ -109,7 +109,7 @@ public partial class AetherKeysWindow : WindowBase<AetherKeysViewModel>
             // The Use settings button shows only when the command text is custom.
             this.OneWayBind(ViewModel, vm => vm.CommandIsCustom, v => v.panelCommandCustom.Visibility, Shown).DisposeWith(disposables);
 
-            ///buttons
+            // buttons
             this.BindCommand(ViewModel, vm => vm.GetKeysCmd, v => v.btnGetKeys).DisposeWith(disposables);
             this.BindCommand(ViewModel, vm => vm.CancelCmd, v => v.btnCancelRenew).DisposeWith(disposables);
             this.BindCommand(ViewModel, vm => vm.UseSettingsCmd, v => v.btnUseSettings).DisposeWith(disposables);
